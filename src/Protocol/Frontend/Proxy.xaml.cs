@@ -1,0 +1,93 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Linq;
+using System.Net;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media.Animation;
+
+namespace DocumentationDownloadTool.Protocol.Frontend
+{
+    /// <summary>
+    /// Interaction logic for Proxy.xaml
+    /// </summary>
+    public partial class Proxy : UserControl
+    {
+        IWebProxy webproxy;
+
+        public Proxy()
+        {
+            InitializeComponent();
+            webproxy = WebRequest.GetSystemWebProxy();
+            Uri Test = webproxy.GetProxy(new Uri("http://www.vendor-site.example"));
+            tbxProxyPort.Text = Test.Port.ToString();
+            tbxProxyServer.Text = Test.Host;
+            IsExpanded = false;
+        }
+
+        public bool IsExpanded
+        {
+            get;
+            set;
+        }
+
+        public bool UseProxy
+        {
+            get
+            {
+                return rbtnManualProxySettings.IsChecked.Value;
+            }
+        }
+
+        public IWebProxy GetProxy()
+        {
+            if (UseProxy)
+            {
+                if (tbxProxyServer.Text.Trim().Length == 0 || tbxProxyPort.Text.Trim().Length == 0)
+                {
+                    MessageBox.Show("Please specify proxy address and proxy port");
+                }
+                else
+                {
+                    webproxy = new WebProxy(tbxProxyServer.Text, int.Parse(tbxProxyPort.Text));
+                    if (tbxUserName.Text != string.Empty)
+                    {
+                        string Domain = null;
+                        string UserName = tbxUserName.Text;
+                        if (tbxUserName.Text.Contains('\\'))
+                        {
+                            Domain = tbxUserName.Text.Split('\\')[0];
+                            UserName = tbxUserName.Text.Split('\\')[1];
+                        }
+                        string Passwort = tbxUserPassword.Password;
+                        webproxy.Credentials = new NetworkCredential(UserName, Passwort, Domain); 
+                    }
+                }
+            }
+            else
+            {
+                webproxy = WebRequest.GetSystemWebProxy();
+                webproxy.Credentials = CredentialCache.DefaultCredentials;
+            }
+            return webproxy;
+        }
+
+        private void tbxProxyPort_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        {
+            Char Nummer = Convert.ToChar(e.Text);
+            if (Char.IsNumber(Nummer))
+            {
+                e.Handled = false;
+            }
+            else
+            {
+                e.Handled = true;
+            }
+
+            base.OnPreviewTextInput(e);
+        }
+    }
+}
