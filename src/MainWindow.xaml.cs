@@ -295,8 +295,8 @@ namespace DocumentationDownloadTool
             {
                 this.pBarTotalProgress.Value = downloader.TotalPercentage();
                 this.lblTotalProgress.Content = String.Format("Downloaded {0:0.00} of {1:0.00} ({2:0.00}%)", FileDownloader.FormatSizeDecimal(downloader.TotalProgress), FileDownloader.FormatSizeDecimal(downloader.TotalSize), this.downloader.TotalPercentage());
-                // Shows minutes and seconds only; hours are dropped, e.g. 3725 s shows as 02:05.
-                this.lblEstimateTime.Content = String.Format("{0:00}:{1:00}", downloader.EstimatedTime / 60 % 60, downloader.EstimatedTime % 60);
+                // Shows whole minutes and seconds, e.g. 3725 s shows as 62:05.
+                this.lblEstimateTime.Content = String.Format("{0:00}:{1:00}", downloader.EstimatedTime / 60, downloader.EstimatedTime % 60);
             }
         }
 
@@ -447,7 +447,8 @@ namespace DocumentationDownloadTool
                 // Local files are keyed by file name and size only, across every subfolder of the
                 // language folder. A same-named file of equal size anywhere below it counts as
                 // present, whatever its folder or date.
-                var filesToProcess = Directory.GetFiles(localDirectory, "*.*", SearchOption.AllDirectories)
+                // A language folder that does not exist yet counts as empty.
+                var filesToProcess = (Directory.Exists(localDirectory) ? Directory.GetFiles(localDirectory, "*.*", SearchOption.AllDirectories) : new String[0])
                 .Select(filePath => new
                 {
                     FileName = Path.GetFileName(filePath),
