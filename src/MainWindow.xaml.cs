@@ -140,10 +140,13 @@ namespace DocumentationDownloadTool
                     {
                         // The proxy must be set before the connection check so that the check goes
                         // through it.
-                        this.downloader.SetProxy(this.ProxySettings.GetProxy());
+                        // GetProxy returns null when the manual settings are incomplete; that counts
+                        // as a failed check.
+                        System.Net.IWebProxy proxy = this.ProxySettings.GetProxy();
+                        this.downloader.SetProxy(proxy);
 
                         //check if User can connect to the internet
-                        if (this.downloader.CheckInternetConncection())
+                        if (proxy != null && this.downloader.CheckInternetConncection())
                         {
                             // Once the connection works, the proxy settings are locked, because
                             // they have already been handed to the downloader. They are reopened
@@ -153,10 +156,10 @@ namespace DocumentationDownloadTool
                             this.btnBack.Visibility = System.Windows.Visibility.Visible;
 
                             //download language file
-                            this.downloadLanguageSpecificationFile();
+                            bool languageFileLoaded = this.downloadLanguageSpecificationFile();
 
                             //read language file and show languages
-                            if (this.parseLanguageXML())
+                            if (languageFileLoaded && this.parseLanguageXML())
                             {
                                 // From here on, closing the window needs no confirmation.
                                 // downloader_FileDownloadStarted clears this flag while a file is
@@ -181,7 +184,8 @@ namespace DocumentationDownloadTool
                     break;
 
                 case Page.language:
-                    this.Compare();
+                    if (!this.Compare())
+                        break;
                     if (this.filesToDownload.Count > 0)
                     {
                         MoveNext();
@@ -288,7 +292,7 @@ namespace DocumentationDownloadTool
             Double dTotal = downloader.CurrentFilePercentage();
             // Capped so the per-file bar never goes past 100.
             this.pBarFileProgress.Value = Math.Min(dTotal,100.0);
-            this.lblFileProgress.Content = String.Format("Downloaded {0:0.00} ({1:0.00}%)", FileDownloader.FormatSizeDecimal(downloader.CurrentFileSize), downloader.CurrentFilePercentage()) + String.Format(" - {0}/s", FileDownloader.FormatSizeDecimal((long)downloader.DownloadSpeed));
+            this.lblFileProgress.Content = String.Format("Downloaded {0:0.00} ({1:0.00}%)", FileDownloader.FormatSizeDecimal(downloader.CurrentFileProgress), downloader.CurrentFilePercentage()) + String.Format(" - {0}/s", FileDownloader.FormatSizeDecimal((long)downloader.DownloadSpeed));
             // Total figures are only shown when the downloader reports that progress can be
             // computed.
             if (downloader.SupportsProgress)
@@ -343,7 +347,7 @@ namespace DocumentationDownloadTool
             try
             {
                 //current version key
-                RegistryKey dataDirKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DRABEVAN\\DataDir");
+                using (RegistryKey dataDirKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DRABEVAN\\DataDir"))
                 //all installed programms key value names
                 foreach (String subKey in dataDirKey.GetValueNames())
                 {
@@ -437,8 +441,9 @@ namespace DocumentationDownloadTool
         /// <summary>
         /// Compare local directory with reference directory
         /// </summary>
-        private void Compare()
+        private bool Compare()
         {
+            bool success = false;
             try
             {
                 this.filesToDownload.Clear();
@@ -476,10 +481,13 @@ namespace DocumentationDownloadTool
                 // filesToDownload is a plain List, which does not notify the list box, so the view
                 // must be refreshed after it is rebuilt.
                 lbxFiles.Items.Refresh();
+                success = true;
             }
-            catch
+            catch (Exception e)
             {
+                MessageBox.Show(e.Message + " " + e.Source + " " + e.InnerException);
             }
+            return success;
         }
 
         #region SelectionChanged

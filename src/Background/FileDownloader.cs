@@ -49,7 +49,6 @@ namespace DocumentationDownloadTool.Background
         private SynchronizationContext context;
         private readonly ManualResetEvent resumeSignal = new ManualResetEvent(true);
         private readonly Stopwatch transferWatch = new Stopwatch();
-        private long currentFileProgress;
 
         /// <summary>
         /// A file to download: its full URL and the size listed for it
@@ -78,6 +77,11 @@ namespace DocumentationDownloadTool.Background
         public int CurrentFileNumber { get; private set; }
 
         public long CurrentFileSize { get; private set; }
+
+        /// <summary>
+        /// Bytes of the current file so far
+        /// </summary>
+        public long CurrentFileProgress { get; private set; }
 
         public long TotalSize { get; private set; }
 
@@ -218,7 +222,7 @@ namespace DocumentationDownloadTool.Background
 
         public double CurrentFilePercentage()
         {
-            return this.CurrentFileSize > 0 ? this.currentFileProgress * 100.0 / this.CurrentFileSize : 0;
+            return this.CurrentFileSize > 0 ? this.CurrentFileProgress * 100.0 / this.CurrentFileSize : 0;
         }
 
         public double TotalPercentage()
@@ -286,7 +290,7 @@ namespace DocumentationDownloadTool.Background
             this.CurrentFile = this.Files[index];
             this.CurrentFileNumber = index + 1;
             this.CurrentFileSize = this.CurrentFile.Size;
-            this.currentFileProgress = 0;
+            this.CurrentFileProgress = 0;
             this.Raise(this.FileDownloadAttempting);
 
             string localFile = this.GetLocalPath(this.CurrentFile);
@@ -306,7 +310,7 @@ namespace DocumentationDownloadTool.Background
                 while (state != State.Canceling && (read = source.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     target.Write(buffer, 0, read);
-                    this.currentFileProgress += read;
+                    this.CurrentFileProgress += read;
                     this.TotalProgress += read;
                     if (sinceReport.ElapsedMilliseconds >= ProgressInterval)
                     {

@@ -46,13 +46,16 @@ namespace DocumentationDownloadTool.Protocol.Frontend
         {
             if (UseProxy)
             {
-                if (tbxProxyServer.Text.Trim().Length == 0 || tbxProxyPort.Text.Trim().Length == 0)
+                int port;
+                if (tbxProxyServer.Text.Trim().Length == 0 || tbxProxyPort.Text.Trim().Length == 0 || !int.TryParse(tbxProxyPort.Text, out port) || port > IPEndPoint.MaxPort)
                 {
                     MessageBox.Show("Please specify proxy address and proxy port");
+                    // No proxy is returned, so the caller does not connect with the earlier one.
+                    return null;
                 }
                 else
                 {
-                    webproxy = new WebProxy(tbxProxyServer.Text, int.Parse(tbxProxyPort.Text));
+                    webproxy = new WebProxy(tbxProxyServer.Text, port);
                     if (tbxUserName.Text != string.Empty)
                     {
                         string Domain = null;
@@ -77,8 +80,7 @@ namespace DocumentationDownloadTool.Protocol.Frontend
 
         private void tbxProxyPort_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            Char Nummer = Convert.ToChar(e.Text);
-            if (Char.IsNumber(Nummer))
+            if (e.Text.All(Char.IsNumber))
             {
                 e.Handled = false;
             }
