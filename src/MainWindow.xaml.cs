@@ -140,7 +140,7 @@ namespace DocumentationDownloadTool
                     {
                         // The proxy must be set before the connection check so that the check goes
                         // through it.
-                        // GetProxy returns null when the manual settings are incomplete; that counts
+                        // GetProxy returns null when the manual settings are incomplete or invalid; that counts
                         // as a failed check.
                         System.Net.IWebProxy proxy = this.ProxySettings.GetProxy();
                         this.downloader.SetProxy(proxy);
