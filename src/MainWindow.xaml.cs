@@ -44,7 +44,7 @@ namespace DocumentationDownloadTool
             ApplicationCommands.Close,
             (sender, args) => this.Close()));
             downloader.StateChanged += new EventHandler(downloader_StateChanged);
-            downloader.CalculatingFileSize += new FileDownloader.CalculatingFileSizeEventHandler(downloader_CalcuationFileSize);
+            downloader.CalculatingFileSize += new FileDownloader.CalculatingFileSizeEventHandler(downloader_CalculatingFileSize);
             downloader.ProgressChanged += new EventHandler(downloader_ProgressChanged);
             downloader.FileDownloadAttempting += new EventHandler(downloader_FileDownloadAttempting);
             downloader.FileDownloadStarted += new EventHandler(downloader_FileDownloadStarted);
@@ -100,7 +100,7 @@ namespace DocumentationDownloadTool
                 DragMove();
         }
 
-        #region NAvigation
+        #region Navigation
         public void MoveNext()
         {
             if (this.tabctrlPages.SelectedIndex < this.tabctrlPages.Items.Count)
@@ -146,7 +146,7 @@ namespace DocumentationDownloadTool
                         this.downloader.SetProxy(proxy);
 
                         //check if User can connect to the internet
-                        if (proxy != null && this.downloader.CheckInternetConncection())
+                        if (proxy != null && this.downloader.CheckInternetConnection())
                         {
                             // Once the connection works, the proxy settings are locked, because
                             // they have already been handed to the downloader. They are reopened
@@ -304,7 +304,7 @@ namespace DocumentationDownloadTool
             }
         }
 
-        private void downloader_CalcuationFileSize(object sender, int iFileNr)
+        private void downloader_CalculatingFileSize(object sender, int iFileNr)
         {
             this.lblStatus.Content = String.Format("Calculating file sizes - file {0} of {1}", iFileNr, downloader.Files.Count);   
         }

@@ -26,7 +26,7 @@ namespace DocumentationDownloadTool.Background
         public event EventHandler Canceled;
 
         /// <summary>
-        /// Address that CheckInternetConncection asks through the proxy
+        /// Address that CheckInternetConnection asks through the proxy
         /// </summary>
         private const string ConnectionCheckUrl = "http://www.vendor-site.example";
         private const int ConnectionCheckTimeout = 5000;
@@ -125,7 +125,7 @@ namespace DocumentationDownloadTool.Background
         /// <summary>
         /// Whether the server answers through the proxy
         /// </summary>
-        public bool CheckInternetConncection()
+        public bool CheckInternetConnection()
         {
             try
             {

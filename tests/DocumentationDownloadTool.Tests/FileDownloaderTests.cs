@@ -57,10 +57,10 @@ namespace DocumentationDownloadTool.Tests
         [Fact]
         public void ConnectionCheckGoesThroughTheProxy()
         {
-            Assert.True(downloader.CheckInternetConncection());
+            Assert.True(downloader.CheckInternetConnection());
 
             downloader.SetProxy(new WebProxy("127.0.0.1", FreePort()));
-            Assert.False(downloader.CheckInternetConncection());
+            Assert.False(downloader.CheckInternetConnection());
         }
 
         [Fact]
