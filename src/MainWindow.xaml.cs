@@ -289,9 +289,9 @@ namespace DocumentationDownloadTool
 
         private void downloader_ProgressChanged(object sender, EventArgs e)
         {
-            Double dTotal = downloader.CurrentFilePercentage();
+            Double filePercentage = downloader.CurrentFilePercentage();
             // Capped so the per-file bar never goes past 100.
-            this.pBarFileProgress.Value = Math.Min(dTotal,100.0);
+            this.pBarFileProgress.Value = Math.Min(filePercentage,100.0);
             this.lblFileProgress.Content = String.Format("Downloaded {0:0.00} ({1:0.00}%)", FileDownloader.FormatSizeDecimal(downloader.CurrentFileProgress), downloader.CurrentFilePercentage()) + String.Format(" - {0}/s", FileDownloader.FormatSizeDecimal((long)downloader.DownloadSpeed));
             // Total figures are only shown when the downloader reports that progress can be
             // computed.
@@ -349,16 +349,16 @@ namespace DocumentationDownloadTool
                 //current version key
                 using (RegistryKey dataDirKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DRABEVAN\\DataDir"))
                 //all installed programms key value names
-                foreach (String subKey in dataDirKey.GetValueNames())
+                foreach (String valueName in dataDirKey.GetValueNames())
                 {
                     //get installed programm key
-                    if (subKey.Contains("ProgramDir") && !subKey.Contains("64") && !subKey.Contains("Current"))
+                    if (valueName.Contains("ProgramDir") && !valueName.Contains("64") && !valueName.Contains("Current"))
                     {
-                        String productDir = (String)Registry.GetValue(dataDirKey.Name, subKey, null);
+                        String productDir = (String)Registry.GetValue(dataDirKey.Name, valueName, null);
                         if (productDir != null)
                         {
                             //get only version number without Programm_ and Programm64_
-                            string version = subKey.Split('_')[1];
+                            string version = valueName.Split('_')[1];
                             bool isEarlyBird = false;
                             //check if early bird version
                             if (int.Parse(version) < 7100)
@@ -494,20 +494,20 @@ namespace DocumentationDownloadTool
 
         private void lbxVersion_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ListBox item = sender as ListBox;
-            if (item != null)
+            ListBox listBox = sender as ListBox;
+            if (listBox != null)
             {
-                selectedProduct = (Product)item.SelectedItem;
+                selectedProduct = (Product)listBox.SelectedItem;
                 this.btnNext.IsEnabled = true;
             }
         }
 
         private void lbxLanguages_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ListBox item = sender as ListBox;
-            if (item != null)
+            ListBox listBox = sender as ListBox;
+            if (listBox != null)
             {
-                selectedLanguage = Convert.ToString(item.SelectedItems[0]);
+                selectedLanguage = Convert.ToString(listBox.SelectedItems[0]);
             }
         }
         #endregion
@@ -532,10 +532,10 @@ namespace DocumentationDownloadTool
 
         private void lbxFiles_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            ListBox item = sender as ListBox;
+            ListBox listBox = sender as ListBox;
             // Clearing the selection keeps the file list display-only. The nested SelectionChanged
             // it raises finds nothing selected and changes nothing.
-            item.SelectedIndex = -1;
+            listBox.SelectedIndex = -1;
         }
 
         private void btnRestart_Click(object sender, RoutedEventArgs e)

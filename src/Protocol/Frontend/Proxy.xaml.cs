@@ -22,9 +22,9 @@ namespace DocumentationDownloadTool.Protocol.Frontend
         {
             InitializeComponent();
             webproxy = WebRequest.GetSystemWebProxy();
-            Uri Test = webproxy.GetProxy(new Uri("http://www.vendor-site.example"));
-            tbxProxyPort.Text = Test.Port.ToString();
-            tbxProxyServer.Text = Test.Host;
+            Uri systemProxyAddress = webproxy.GetProxy(new Uri("http://www.vendor-site.example"));
+            tbxProxyPort.Text = systemProxyAddress.Port.ToString();
+            tbxProxyServer.Text = systemProxyAddress.Host;
             IsExpanded = false;
         }
 
