@@ -474,7 +474,7 @@ namespace DocumentationDownloadTool
                     var files = langFile.Element("Languages").Element(selectedLanguage).Element(directory).Descendants("file")
                         .Select(docs => new { FileName = (String)docs.Attribute("name"), DownloadPath = selectedProduct.SourceDirectory + "/" + selectedLanguage + "/" + lv3path + "/" + (String)docs.Attribute("name"), FileSize = (int)docs.Attribute("size") }).ToList().Where(l1 => !filesToProcess.Any(l2 => l1.FileName == l2.FileName && l1.FileSize == l2.FileSize));
 
-                    this.filesToDownload.AddRange(files.Select(file => new FileInfo() { FilePath = Convert.ToString(file.DownloadPath), FileSize = Convert.ToInt32(file.FileSize), FileName = Convert.ToString(file.FileName) }).ToList());
+                    this.filesToDownload.AddRange(files.Select(file => new FileInfo() { FilePath = file.DownloadPath, FileSize = file.FileSize, FileName = file.FileName }).ToList());
 
                 }
 

@@ -1,13 +1,9 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Linq;
 using System.Net;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
 
 namespace DocumentationDownloadTool.Protocol.Frontend
 {
